@@ -12,7 +12,7 @@ namespace apns
     {
         const string JsonMediaType = "application/json";
 
-        private JsonContent(string content) : base(content, Encoding.UTF8, JsonMediaType)
+        public JsonContent(string content) : base(content, Encoding.UTF8, JsonMediaType)
         {
         }
 
