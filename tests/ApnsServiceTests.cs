@@ -92,6 +92,14 @@ namespace Tests
             return await response.Content.ReadAsStringAsync();
         }
 
+        private async Task<string> GetLog(string apiKey = ServiceFixture.ApiKey)
+        {
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "/log.aspx");
+            request.Headers.Add("APIKey", apiKey);
+            HttpResponseMessage response = await fixture.Client.SendAsync(request);
+            return await response.Content.ReadAsStringAsync();
+        }
+
         private Task<string> Open(string topic, string kind = "Apple Push Services")
         {
             return Post("open", new ConnectionRequest { b64cert = MakeCert(topic, kind), password = "secret" });
@@ -106,14 +114,15 @@ namespace Tests
         [Fact]
         public async Task Log_ReturnsOldestLineFirstAndEmpties()
         {
-            await fixture.Client.GetStringAsync("/log.aspx");
+            await GetLog();
             await Post("close", new { });
             await Post("close", new { }, "wrong");
 
-            string log = await fixture.Client.GetStringAsync("/log.aspx");
+            Assert.Equal("", await GetLog("wrong"));
+            string log = await GetLog();
 
             Assert.True(log.IndexOf("SendApns: Close +") < log.IndexOf("Request not authenticated!!"), log);
-            Assert.DoesNotContain("SendApns: Close +", await fixture.Client.GetStringAsync("/log.aspx"));
+            Assert.DoesNotContain("SendApns: Close +", await GetLog());
         }
 
         [Fact]
@@ -156,7 +165,7 @@ namespace Tests
             await Open("com.example.refused");
 
             Assert.Equal("ForceReinitAndRetry", await Post("send", Notification("com.example.refused", token: "not-a-token")));
-            Assert.Contains("Push APNS failed for reason = BadDeviceToken", await fixture.Client.GetStringAsync("/log.aspx"));
+            Assert.Contains("Push APNS failed for reason = BadDeviceToken", await GetLog());
         }
 
         [Fact]
@@ -182,11 +191,11 @@ namespace Tests
         [Fact]
         public async Task WrongApiKey_ReturnsNothingAndLogs()
         {
-            await fixture.Client.GetStringAsync("/log.aspx");
+            await GetLog();
 
             Assert.Equal("", await Post("open", new ConnectionRequest { b64cert = MakeCert("com.example.key"), password = "secret" }, "wrong"));
             Assert.Equal("", await Post("send", Notification("com.example.key"), "wrong"));
-            Assert.Contains("Request not authenticated!!", await fixture.Client.GetStringAsync("/log.aspx"));
+            Assert.Contains("Request not authenticated!!", await GetLog());
         }
 
         [Fact]

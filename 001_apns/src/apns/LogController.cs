@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using ApnsService.Utility;
 using Newtonsoft.Json.Linq;
+using AppContext = ApnsService.Utility.AppContext;
 
 namespace apns
 {
@@ -10,6 +11,13 @@ namespace apns
     {
         public string Get()
         {
+            string sApiKey = (string)AppContext.Current.Request.Headers["APIKey"];
+
+            if (sApiKey != Settings.ApnsApiKey)
+            {
+                Logger.Log("Request not authenticated!!");
+                return null;
+            }
             return Logger.getLogMesg();
         }
     }

@@ -27,8 +27,8 @@ namespace apns
     public class ApnsWrapper
     {
         /// <summary>
-        /// One client per topic, shared by all requests. Entries are added or removed only under
-        /// the lock on connectionSerializer.
+        /// One client per topic, shared by all requests. Entries are read, added or removed only
+        /// under the lock on connectionSerializer.
         /// </summary>
         private static Dictionary<string, ApnsClient> OpenConnections = new Dictionary<string, ApnsClient>();
         public static Dictionary<string, string> connectionSerializer = new Dictionary<string, string>();
@@ -145,9 +145,14 @@ namespace apns
             Logger.Log("Tracer123 SendApnsNotification : " + notification?.ToString());
             try
             {
-                if (OpenConnections.Any(x => x.Key == notification.Topic))
+                bool cached;
+                ApnsClient client;
+                lock (connectionSerializer)
                 {
-                    ApnsClient client = OpenConnections[notification.Topic];
+                    cached = OpenConnections.TryGetValue(notification.Topic, out client);
+                }
+                if (cached)
+                {
                     if (client != null)
                     {
                         ApnsResponse response = await client.Send(notification);

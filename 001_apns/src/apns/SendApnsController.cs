@@ -68,8 +68,7 @@ namespace apns
                     byte[] clientCert = Convert.FromBase64String(request.b64cert);
                     cert = new X509Certificate2(clientCert, request.password
                                 , X509KeyStorageFlags.MachineKeySet |
-                                  X509KeyStorageFlags.Exportable |
-                                  X509KeyStorageFlags.PersistKeySet);
+                                  X509KeyStorageFlags.Exportable);
                     RSA privateKey = cert.GetRSAPrivateKey();
                     Logger.Log("Garsatec1 Request Cert: " + cert?.ToString());
                     ApnsWrapper.OpenApnsClient(cert, out sErrorMsg,true);
@@ -107,8 +106,7 @@ namespace apns
                     byte[] clientCert = Convert.FromBase64String(iData.b64cert);
                     cert = new X509Certificate2(clientCert, iData.password
                                 , X509KeyStorageFlags.MachineKeySet |
-                                  X509KeyStorageFlags.Exportable |
-                                  X509KeyStorageFlags.PersistKeySet);
+                                  X509KeyStorageFlags.Exportable);
 
                     recreateConnection = iData.recreateConnection;
                     RSA privateKey = cert.GetRSAPrivateKey();
