@@ -43,18 +43,20 @@ namespace deploy
         {
 
             //Setup Web Site with App pool
-            ServerManager manager = new ServerManager();
-            //Step 1, set the site parameter:
-            //  site name, protocol, binding information, physical path
-            manager.Sites.Add(websiteName, "http", "*:" + port + ":", phyPath);
-            // Sets the default for new applications and also reassigns the root application that
-            // Sites.Add created.
-            manager.Sites[websiteName].ApplicationDefaults.ApplicationPoolName = appPool;
-            foreach (var item in manager.Sites[websiteName].Applications)
+            using (ServerManager manager = new ServerManager())
             {
-                item.ApplicationPoolName = appPool;
+                //Step 1, set the site parameter:
+                //  site name, protocol, binding information, physical path
+                manager.Sites.Add(websiteName, "http", "*:" + port + ":", phyPath);
+                // Sets the default for new applications and also reassigns the root application that
+                // Sites.Add created.
+                manager.Sites[websiteName].ApplicationDefaults.ApplicationPoolName = appPool;
+                foreach (var item in manager.Sites[websiteName].Applications)
+                {
+                    item.ApplicationPoolName = appPool;
+                }
+                manager.CommitChanges();
             }
-            manager.CommitChanges();
 
         }
 
@@ -231,13 +233,13 @@ namespace deploy
             try
             {
                 CreateIISWebsite(serviceName, siteDeployLoc, appPoolName, servicePort);
+                Console.WriteLine("Service created successfully.");
             }
             catch (Exception ex)
             {
-                Console.Write("Exception creating Website");
+                Console.WriteLine("Exception creating Website: " + ex.Message);
             }
-            // Printed unconditionally, even if any step above reported an exception.
-            Console.WriteLine("Service created successfully. Press the Enter key to terminate the deployment utility.");
+            Console.WriteLine("Press the Enter key to terminate the deployment utility.");
             Console.ReadLine();
         }
     }
