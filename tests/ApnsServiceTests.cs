@@ -81,23 +81,25 @@ namespace Tests
             return new NotificationRequest { Topic = topic, DeviceToken = token, b64Payload = Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)) };
         }
 
-        private async Task<string> Post(string route, object body, string apiKey = ServiceFixture.ApiKey)
+        private async Task<string> Send(HttpRequestMessage request, string apiKey)
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "/SendApns/" + route)
-            {
-                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
-            };
             request.Headers.Add("APIKey", apiKey);
             HttpResponseMessage response = await fixture.Client.SendAsync(request);
             return await response.Content.ReadAsStringAsync();
         }
 
-        private async Task<string> GetLog(string apiKey = ServiceFixture.ApiKey)
+        private Task<string> Post(string route, object body, string apiKey = ServiceFixture.ApiKey)
         {
-            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "/log.aspx");
-            request.Headers.Add("APIKey", apiKey);
-            HttpResponseMessage response = await fixture.Client.SendAsync(request);
-            return await response.Content.ReadAsStringAsync();
+            HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, "/SendApns/" + route)
+            {
+                Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json")
+            };
+            return Send(request, apiKey);
+        }
+
+        private Task<string> GetLog(string apiKey = ServiceFixture.ApiKey)
+        {
+            return Send(new HttpRequestMessage(HttpMethod.Get, "/log.aspx"), apiKey);
         }
 
         private Task<string> Open(string topic, string kind = "Apple Push Services")
