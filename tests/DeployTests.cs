@@ -22,7 +22,7 @@ namespace Tests
         {
             site = Path.Combine(package, "site");
             Directory.CreateDirectory(Path.Combine(package, "ApnsService"));
-            File.Copy(Path.Combine(Root, "001_apns", "src", "appsettings.json"), Path.Combine(package, "ApnsService", "appsettings.json"));
+            File.Copy(Path.Combine(Root, "apns", "src", "appsettings.json"), Path.Combine(package, "ApnsService", "appsettings.json"));
             File.WriteAllText(Path.Combine(package, "ApnsService", "ApnsService.dll"), "service");
             Directory.CreateDirectory(Path.Combine(package, "PushSharp"));
             File.WriteAllText(Path.Combine(package, "PushSharp", "PushSharp.Apple.dll"), "pushsharp");
@@ -49,7 +49,7 @@ namespace Tests
         private string RunDeploy()
         {
             string configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent.Name;
-            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(Root, "002_deploy", "src", "bin", configuration, "net48", "deploy.exe"))
+            ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(Root, "deploy", "src", "bin", configuration, "net48", "deploy.exe"))
             {
                 WorkingDirectory = package,
                 RedirectStandardInput = true,
