@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace ApnsService.Utility
 {
-    public interface Logger
+    public static class Logger
     {
         #region Private variables
 
