@@ -11,7 +11,7 @@ namespace apns
     {
         public string Get()
         {
-            string sApiKey = (string)AppContext.Current.Request.Headers["APIKey"];
+            string sApiKey = AppContext.Current.Request.Headers["APIKey"];
 
             if (sApiKey != Settings.ApnsApiKey)
             {

@@ -24,7 +24,7 @@ namespace apns
             string retval = null;
             try
             {
-                string sApiKey = (string)AppContext.Current.Request.Headers["APIKey"];
+                string sApiKey = AppContext.Current.Request.Headers["APIKey"];
 
                 if (sApiKey != Settings.ApnsApiKey)
                 {
@@ -54,7 +54,7 @@ namespace apns
             Logger.Log("Garsatec Open Request: " + request?.ToString());
             try
             {
-                string sApiKey = (string)AppContext.Current.Request.Headers["APIKey"];
+                string sApiKey = AppContext.Current.Request.Headers["APIKey"];
 
                 if (sApiKey != Settings.ApnsApiKey)
                 {
@@ -92,7 +92,7 @@ namespace apns
             Logger.Log("Garsatec openandsend Request: " + iData?.ToString());
             try
             {
-                string sApiKey = (string)AppContext.Current.Request.Headers["APIKey"];
+                string sApiKey = AppContext.Current.Request.Headers["APIKey"];
 
                 if (sApiKey != Settings.ApnsApiKey)
                 {
@@ -132,7 +132,7 @@ namespace apns
             bool bRetVal = true;
             try
             {
-                string sApiKey = (string)AppContext.Current.Request.Headers["APIKey"];
+                string sApiKey = AppContext.Current.Request.Headers["APIKey"];
 
                 if (sApiKey != Settings.ApnsApiKey)
                 {
