@@ -45,7 +45,7 @@ namespace deploy
             //Setup Web Site with App pool
             using (ServerManager manager = new ServerManager())
             {
-                //Step 1, set the site parameter:
+                //Set the site parameter:
                 //  site name, protocol, binding information, physical path
                 manager.Sites.Add(websiteName, "http", "*:" + port + ":", phyPath);
                 // Sets the default for new applications and also reassigns the root application that
