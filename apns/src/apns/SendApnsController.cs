@@ -50,7 +50,7 @@ namespace apns
         public string Open(ConnectionRequest request)
         {
             X509Certificate2 cert = null;
-            string sErrorMsg = null;
+            string sTopic = null;
             Logger.Log("Garsatec Open Request: " + request?.ToString());
             try
             {
@@ -59,7 +59,7 @@ namespace apns
                 if (sApiKey != Settings.ApnsApiKey)
                 {
                     Logger.Log("Request not authenticated!!");
-                    return sErrorMsg;
+                    return sTopic;
                 }
                 Logger.Log("SendApns: Open + ");
                 if (request != null && !string.IsNullOrWhiteSpace(request.b64cert) && !string.IsNullOrWhiteSpace(request.password))
@@ -71,15 +71,15 @@ namespace apns
                                   X509KeyStorageFlags.Exportable);
                     RSA privateKey = cert.GetRSAPrivateKey();
                     Logger.Log("Garsatec1 Request Cert: " + cert?.ToString());
-                    ApnsWrapper.OpenApnsClient(cert, out sErrorMsg,true);
+                    ApnsWrapper.OpenApnsClient(cert, out sTopic,true);
                 }
-                Logger.Log("SendApns: Open - " + sErrorMsg);
+                Logger.Log("SendApns: Open - " + sTopic);
             }
             catch (Exception ex)
             {
                 Logger.Log("Garsatec Exception: " + ex?.ToString());
             }
-            return sErrorMsg;
+            return sTopic;
         }
 
         [Route("openandsend")]
